@@ -14,17 +14,17 @@ internal static class AssemblyResolverHelper
 {
   private sealed class AssemblyResolveBracket : IDisposable
   {
-    private ResolveEventHandler? _F;
+    private ResolveEventHandler? myHandler;
 
-    public AssemblyResolveBracket(ResolveEventHandler F)
+    public AssemblyResolveBracket(ResolveEventHandler handler)
     {
-      AppDomain.CurrentDomain.AssemblyResolve += F;
-      _F = F;
+      AppDomain.CurrentDomain.AssemblyResolve += handler;
+      myHandler = handler;
     }
 
     void IDisposable.Dispose()
     {
-      var value = Interlocked.Exchange(ref _F, null);
+      var value = Interlocked.Exchange(ref myHandler, null);
       if (value != null)
         AppDomain.CurrentDomain.AssemblyResolve -= value;
     }
@@ -37,8 +37,7 @@ internal static class AssemblyResolverHelper
   /// </summary>
   public static IDisposable? PushAssemblyResolverForLauncherKnownLoadableFolders()
   {
-    var ds = AppDomainDataStore.AppDomains.Current.Data;
-    var value = ds[AppDomainDataStore.Key.FoldersWithLoadableAssemblies];
+    var value = AppDomainDataStore.AppDomains.Current.Data[AppDomainDataStore.Key.FoldersWithLoadableAssemblies];
 
     if (value == null || value.Length <= 0)
     {
@@ -116,18 +115,18 @@ internal static class AssemblyResolverHelper
             var extension = fileExtensionsOfModules[i];
             if (string.Equals(fileExtension, extension, StringComparison.OrdinalIgnoreCase))
             {
-              var dirName = Path.GetFileNameWithoutExtension(filePath);
-              if (result.TryGetValue(dirName, out var oldPath))
+              var simpleName = Path.GetFileNameWithoutExtension(filePath);
+              if (result.TryGetValue(simpleName, out var oldPath))
               {
                 if (string.Compare(filePath, oldPath, StringComparison.OrdinalIgnoreCase) > 0)
                 {
                   break;
                 }
 
-                result[dirName] = filePath;
+                result[simpleName] = filePath;
               }
               else
-                  result[dirName] = filePath;
+                  result[simpleName] = filePath;
 
               break;
             }
