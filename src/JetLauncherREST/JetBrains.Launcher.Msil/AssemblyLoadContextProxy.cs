@@ -21,20 +21,20 @@ internal class AssemblyLoadContextProxy
 
   public AssemblyLoadContextProxy(string name, bool isCollectible = false)
   {
-    var commonTypeInfo = typeof(Assembly).Assembly.GetType("System.Runtime.Loader.AssemblyLoadContext", true)!;
-    var remoteConstructor = commonTypeInfo.GetConstructor([typeof(string), typeof(bool)]) ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.ctor.");
-    var remoteEnterContextualReflection = commonTypeInfo.GetMethod("EnterContextualReflection", BindingFlags.Instance | BindingFlags.Public, null, Type.EmptyTypes, null)
+    var loadContextType = typeof(Assembly).Assembly.GetType("System.Runtime.Loader.AssemblyLoadContext", true)!;
+    var remoteConstructor = loadContextType.GetConstructor([typeof(string), typeof(bool)]) ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.ctor.");
+    var remoteEnterContextualReflection = loadContextType.GetMethod("EnterContextualReflection", BindingFlags.Instance | BindingFlags.Public, null, Type.EmptyTypes, null)
                      ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.EnterContextualReflection.");
-    var remoteLoadFromAssemblyName = commonTypeInfo.GetMethod("LoadFromAssemblyName", BindingFlags.Instance | BindingFlags.Public, null, [typeof(AssemblyName)], null)
+    var remoteLoadFromAssemblyName = loadContextType.GetMethod("LoadFromAssemblyName", BindingFlags.Instance | BindingFlags.Public, null, [typeof(AssemblyName)], null)
                      ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.LoadFromAssemblyName.");
-    var remoteLoadFromAssemblyPath = commonTypeInfo.GetMethod("LoadFromAssemblyPath", BindingFlags.Instance | BindingFlags.Public, null, [typeof(string)], null)
+    var remoteLoadFromAssemblyPath = loadContextType.GetMethod("LoadFromAssemblyPath", BindingFlags.Instance | BindingFlags.Public, null, [typeof(string)], null)
                      ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.LoadFromAssemblyPath.");
-    var remoteLoadUnmanagedDllFromPath = commonTypeInfo.GetMethod("LoadUnmanagedDllFromPath", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(string)], null)
+    var remoteLoadUnmanagedDllFromPath = loadContextType.GetMethod("LoadUnmanagedDllFromPath", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(string)], null)
                     ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.LoadUnmanagedDllFromPath.");
 
-    var virtualLoadName = commonTypeInfo.GetMethod("Load", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(AssemblyName)], null)
+    var virtualLoad = loadContextType.GetMethod("Load", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(AssemblyName)], null)
                           ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.Load.");
-    var virtualLoadUnmanagedDllName = commonTypeInfo.GetMethod("LoadUnmanagedDll", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(string)], null)
+    var virtualLoadUnmanagedDll = loadContextType.GetMethod("LoadUnmanagedDll", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(string)], null)
                                       ?? throw new InvalidOperationException("Cannot find AssemblyLoadContext.LoadUnmanagedDll.");
 
     Func<AssemblyName, Assembly> virtualLoadDelegate = Load;
@@ -47,7 +47,7 @@ internal class AssemblyLoadContextProxy
                                      ?? throw new InvalidOperationException("Cannot find AssemblyBuilder.DefineDynamicAssembly."))
                                  .Invoke(null, [assemblyName, AssemblyBuilderAccess.RunAndCollect]))
             .DefineDynamicModule(assemblyName.Name)
-            .DefineType("DynamicAssemblyLoadContext", TypeAttributes.Public, commonTypeInfo);
+            .DefineType("DynamicAssemblyLoadContext", TypeAttributes.Public, loadContextType);
 
     var loadDelegateField = builder.DefineField("myLoad", virtualLoadDelegate.GetType(), FieldAttributes.Private | FieldAttributes.InitOnly);
     var loadUnmanagedDllDelegateField = builder.DefineField("myLoadUnmanagedDll", virtualLoadUnmanagedDllDelegate.GetType(), FieldAttributes.Private | FieldAttributes.InitOnly);
@@ -65,9 +65,9 @@ internal class AssemblyLoadContextProxy
     altCtorIL.Emit(OpCodes.Stfld, loadUnmanagedDllDelegateField);
     altCtorIL.Emit(OpCodes.Ret);
 
-    var altLoad = builder.DefineMethod(virtualLoadName.Name, MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig,
-                    CallingConventions.HasThis, virtualLoadName.ReturnType, virtualLoadName.GetParameters().Select(pi => pi.ParameterType).ToArray());
-    builder.DefineMethodOverride(altLoad, virtualLoadName);
+    var altLoad = builder.DefineMethod(virtualLoad.Name, MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig,
+                    CallingConventions.HasThis, virtualLoad.ReturnType, virtualLoad.GetParameters().Select(pi => pi.ParameterType).ToArray());
+    builder.DefineMethodOverride(altLoad, virtualLoad);
     var altLoadIL = altLoad.GetILGenerator();
     altLoadIL.Emit(OpCodes.Ldarg_0);
     altLoadIL.Emit(OpCodes.Ldfld, loadDelegateField);
@@ -76,9 +76,9 @@ internal class AssemblyLoadContextProxy
     altLoadIL.Emit(OpCodes.Callvirt, virtualLoadDelegate.GetType().GetMethod("Invoke", BindingFlags.Instance | BindingFlags.Public) ?? throw new InvalidOperationException("Cannot find delegate invoke."));
     altLoadIL.Emit(OpCodes.Ret);
 
-    var altLoadUd = builder.DefineMethod(virtualLoadUnmanagedDllName.Name, MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig,
-      CallingConventions.HasThis, virtualLoadUnmanagedDllName.ReturnType, virtualLoadUnmanagedDllName.GetParameters().Select(pi => pi.ParameterType).ToArray());
-    builder.DefineMethodOverride(altLoadUd, virtualLoadUnmanagedDllName);
+    var altLoadUd = builder.DefineMethod(virtualLoadUnmanagedDll.Name, MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig,
+      CallingConventions.HasThis, virtualLoadUnmanagedDll.ReturnType, virtualLoadUnmanagedDll.GetParameters().Select(pi => pi.ParameterType).ToArray());
+    builder.DefineMethodOverride(altLoadUd, virtualLoadUnmanagedDll);
     var altLoadUdIL = altLoadUd.GetILGenerator();
     altLoadUdIL.Emit(OpCodes.Ldarg_0);
     altLoadUdIL.Emit(OpCodes.Ldfld, loadUnmanagedDllDelegateField);
