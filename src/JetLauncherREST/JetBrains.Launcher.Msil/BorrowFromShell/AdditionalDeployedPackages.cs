@@ -83,7 +83,7 @@ internal static class AdditionalDeployedPackages
   }
 
 
-  private static void LoggerVerbose(string s1, string s2)
+  private static void LoggerVerbose(string format, string arg)
   {
   }
 
@@ -155,7 +155,7 @@ internal static class AdditionalDeployedPackages
       LoggerVerbose($"Reading environment variable {StringUtil.QuoteIfNeeded(sEnvironmentVariablePidSpecificName)} (PID-specific).");
       var sEnvironmentVariablePidSpecificValue = Environment.GetEnvironmentVariable(sEnvironmentVariablePidSpecificName);
       LoggerVerbose($"The environment variable {StringUtil.QuoteIfNeeded(sEnvironmentVariablePidSpecificName)} (PID-specific) " +
-              $"{(StringUtil.IsEmpty(sEnvironmentVariablePidSpecificValue) ? "has no value": $"has theqw]o[[[[e value {StringUtil.QuoteIfNeeded(sEnvironmentVariablePidSpecificValue)}")}.");
+              $"{(StringUtil.IsEmpty(sEnvironmentVariablePidSpecificValue) ? "has no value": $"has the value {StringUtil.QuoteIfNeeded(sEnvironmentVariablePidSpecificValue)}")}.");
 
       if (StringUtil.IsEmpty(sEnvironmentVariableValue) && StringUtil.IsEmpty(sEnvironmentVariablePidSpecificValue))
       {
