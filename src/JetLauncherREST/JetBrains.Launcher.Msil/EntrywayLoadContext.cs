@@ -45,7 +45,7 @@ internal class EntrywayLoadContext : AssemblyLoadContextProxy
 
     if (path == null)
     {
-      // #1 If this assembly name is among those TPA contains, than
+      // If this assembly name is among those TPA contains, than
       // return null so that it's probed by other LoadContext instances
       // So that the respective global one can resolve it among other Trusted Platform Assemblies
       if(myTrustedPlatformAssemblyNames.Contains(assemblyName.Name))
